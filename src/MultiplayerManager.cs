@@ -536,9 +536,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 
                 // Ticks modulo int.MaxValue keeps the seed a non-negative int.
                 currSeed = (int)(DateTime.Now.Ticks % int.MaxValue);
-                // Random.value can return 1.0, which would give an index equal to
-                // environmentPrefabs.Length.
-                currEnvId = (int)(UnityEngine.Random.value * GameEngine.Instance.environmentPrefabs.Length);
+                currEnvId = UnityEngine.Random.Range(0, GameEngine.Instance.environmentPrefabs.Length);
 
                 steamNetwork.SetLobbyData("EnvId", currEnvId.ToString());
                 steamNetwork.SetLobbyData("Seed", currSeed.ToString());
@@ -1080,7 +1078,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
             if (steamNetwork.IamLobbyOwner)
             {
                 currSeed = (int)(DateTime.Now.Ticks % int.MaxValue);
-                currEnvId = (int)(UnityEngine.Random.value * GameEngine.Instance.environmentPrefabs.Length);
+                currEnvId = UnityEngine.Random.Range(0, GameEngine.Instance.environmentPrefabs.Length);
 
                 if (currentRound > 0)
                 {
@@ -1274,7 +1272,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                 }
                 //Create new game
                 int envId = (int)(DateTime.Now.Ticks % int.MaxValue);
-                int seed = (int)(UnityEngine.Random.value * GameEngine.Instance.environmentPrefabs.Length);
+                int seed = UnityEngine.Random.Range(0, GameEngine.Instance.environmentPrefabs.Length);
                 steamNetwork.SetLobbyData("Skill", GameEngine.Instance.UpdatePlayerSkill(true).ToString());
                 steamNetwork.SetLobbyData("Rank", GameEngine.Instance.LastRank.ToString());
                 steamNetwork.SetLobbyData("SteamID", SteamUser.GetSteamID().m_SteamID.ToString());
@@ -1386,13 +1384,9 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
         return SendP2PPacketUnreliable(otherPlayer.steamID, message);
     }
 
-    /// <summary>
-    /// This overload sends reliably even though it is named unreliable, so pings go through the
-    /// reliable channel.
-    /// </summary>
     public bool SendP2PPacketUnreliable(CSteamID steamIDRemote, BaseServerMessage message)
     {
-        return SendP2PPacket(steamIDRemote, message.ToBytes());
+        return SendP2PPacketUnreliable(steamIDRemote, message.ToBytes());
     }
 
     public bool SendP2PPacketUnreliable(CSteamID steamIDRemote, byte[] data)

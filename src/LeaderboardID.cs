@@ -1,0 +1,6 @@
+/// <summary>
+/// Steam leaderboards, found under these names.
+/// </summary>
+public enum LeaderboardID {
+	leaderboards_multitopscore
+}
