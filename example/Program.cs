@@ -60,7 +60,7 @@ static class Program {
 	}
 
 	/// <summary>Typed lines, read on their own thread; the end of input and Ctrl+C quit.</summary>
-	public static BlockingCollection<string> ReadLines() {
+	static BlockingCollection<string> ReadLines() {
 		BlockingCollection<string> lines = new BlockingCollection<string>();
 		Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) {
 			e.Cancel = true;
