@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -12,6 +13,11 @@ public class TreeManager : MonoBehaviour {
 	public LumberJack lumberJack;
 	public bool InputAllowed;
 	public int points;
+	/// <summary>
+	/// The time the branch takes to come down onto the lumberjack; longer than the 1/60 s between player
+	/// updates, so the chop that brought it down has gone out before the death is reported.
+	/// </summary>
+	public float branchFallTime = 0.05f;
 
 	void Update() {
 		if (!InputAllowed || lumberJack == null || !lumberJack.isAlive() || !networkClient.IsLocalPlayer(index)) {
@@ -26,8 +32,9 @@ public class TreeManager : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// One chop, cutting strength pieces; the opponent's chops are replayed through it too. A death is
-	/// reported before the cut, so the dead player's cut no longer moves the stripe.
+	/// One chop, cutting strength pieces; the opponent's chops are replayed through it too. A branch at
+	/// the lumberjack's side after the cut kills it before the stripe takes the cut, so the dead player's
+	/// cut no longer moves it; the death is reported once the branch has come down.
 	/// </summary>
 	public void Hit(bool left, int strength) {
 		if (lumberJack != null) {
@@ -40,9 +47,14 @@ public class TreeManager : MonoBehaviour {
 			if (lumberJack != null && lumberJack.isColliderActive && lumberJack.isAlive()
 			    && lowest == (left ? Tree.Branch.Left : Tree.Branch.Right)) {
 				lumberJack.handleDie();
-				networkClient.LuberjackDied(index, false);
+				StartCoroutine(ReportDeath());
 			}
 			networkClient.TreeCutted(index);
 		}
+	}
+
+	IEnumerator ReportDeath() {
+		yield return new WaitForSeconds(branchFallTime);
+		networkClient.LuberjackDied(index, false);
 	}
 }

@@ -58,7 +58,8 @@ public class MatchTests {
 		Assert.Equal(1, (int)alice.Manager.GetPlayerWins(alice.Enum("PlayerId", "One")));
 		Assert.Equal("gravestone", alice.Engine.environment.getTreeManager(1).lumberJack.renderer.material.mainTexture.name);
 		Assert.True(alice.Shows("EndMultiplayerGamePanel") && bob.Shows("EndMultiplayerGamePanel"));
-		int bobPoints = alice.Engine.GetPlayerPoints(alice.Enum("PlayerId", "Two"));
+		int bobPoints = bob.Engine.GetPlayerPoints(bob.Enum("PlayerId", "One"));
+		Assert.Equal(bobPoints, (int)alice.Engine.GetPlayerPoints(alice.Enum("PlayerId", "Two")));
 		// Best scores on the panel include this round.
 		Assert.Equal("You win the round!\nYou: best 1, points 1, wins 1\nOpponent: best " + bobPoints + ", points " + bobPoints + ", wins 0", (string)alice.Engine.endMuliplayerPanel.text.Text);
 		Assert.StartsWith("You lose the round!", (string)bob.Engine.endMuliplayerPanel.text.Text);
@@ -80,6 +81,7 @@ public class MatchTests {
 		Assert.Equal(1, (int)players[1].Manager.GetPlayerWins(players[1].Enum("PlayerId", "Two")));
 		Assert.False(players[1].Scene.IsLumberjackAlive(0));
 		Assert.False(players[0].Scene.IsLumberjackAlive(1));
+		Assert.Equal(8, (int)players[1].Engine.GetPlayerPoints(players[1].Enum("PlayerId", "Two")));
 	}
 
 	[Fact]
