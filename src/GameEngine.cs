@@ -342,13 +342,16 @@ public class GameEngine : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Once a panel is in, input that a lobby or connect call blocked is let through again.
+	/// Once a panel is in, input that a lobby or connect call blocked is let through again; the status
+	/// text's gray panel comes in on the way and does not end the block.
 	/// </summary>
 	public void BringInPanel(PanelId id, Action callback = null) {
 		if (!shownPanels.Contains(id)) {
 			shownPanels.Add(id);
 		}
-		UIManager.instance.blockInputHard = false;
+		if (id != PanelId.GrayPanel) {
+			UIManager.instance.blockInputHard = false;
+		}
 		if (callback != null) {
 			callback();
 		}

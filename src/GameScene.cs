@@ -66,6 +66,8 @@ public static class GameScene {
 		scene.opponentPanel = Add<OpponentPanel>("OpponentPanel", null);
 		scene.opponentPanel.info = Add<SpriteText>("Info", scene.opponentPanel.transform);
 		scene.readyToggleBtn = Add<UIButton>("Ready", engine.lobbyPanel.transform);
+		scene.readyToggleBtn.scriptWithMethodToInvoke = scene;
+		scene.readyToggleBtn.methodToInvoke = "ToggleReady";
 		engine.lobbyPanel.buttonToHover = scene.readyToggleBtn;
 
 		MultiplayerManager manager = Add<MultiplayerManager>("MultiplayerManager", null);

@@ -25,6 +25,7 @@ public class LobbyTests {
 	public void CreateLobbyPublishesItsDataAndWaits() {
 		Player alice = new Player(Player.NewFolder(), Player.AliceId, "Alice");
 		alice.Click("CreateLobby");
+		Assert.False(alice.Click("CreateLobby"));
 		Assert.True(Player.RunUntil(() => alice.State == "WaitingForOponent", 5, alice));
 		dynamic network = alice.Network;
 		Assert.Equal("1.1", network.GetLobbyData("Version"));
@@ -37,6 +38,7 @@ public class LobbyTests {
 		Assert.True(int.Parse(network.GetLobbyData("Seed")) >= 0);
 		Assert.Equal("Waiting for opponent...", alice.Status);
 		Assert.True(alice.Shows("ShopPanel") && alice.Shows("LobbyPanel"));
+		Assert.False(alice.Click("ToggleReady"));
 	}
 
 	[Fact]
@@ -148,6 +150,8 @@ public class LobbyTests {
 		Assert.True(alice.Shows("OpponentPanel"));
 		Assert.True(Player.RunUntil(() => alice.Shows("LobbyPanel") && !alice.Shows("OpponentPanel"), 1, alice, bob));
 		Assert.Equal("Not ready", alice.Scene.avatarReadyText[1].Text);
+		Player.Run(0.5f, alice, bob);
+		Assert.True(alice.Click("ToggleReady"));
 	}
 
 	[Fact]

@@ -1,4 +1,5 @@
-// Stand-in for the EZ GUI asset: a button's state, as far as the game's code uses it.
+// Stand-in for the EZ GUI asset: a button's state and the method it invokes, as far as the game's code
+// uses them.
 using UnityEngine;
 
 public class UIButton : MonoBehaviour {
@@ -11,6 +12,12 @@ public class UIButton : MonoBehaviour {
 
 	public CONTROL_STATE controlState;
 	public bool controlIsEnabled = true;
+	public MonoBehaviour scriptWithMethodToInvoke;
+	public string methodToInvoke;
+
+	void Awake() {
+		UIManager.instance.buttons.Add(this);
+	}
 
 	public void SetControlState(CONTROL_STATE state) {
 		controlState = state;
