@@ -5,8 +5,6 @@ using UnityEngine;
 public class UIButton : MonoBehaviour {
 	public enum CONTROL_STATE {
 		NORMAL,
-		OVER,
-		ACTIVE,
 		DISABLED
 	}
 

@@ -75,10 +75,11 @@ namespace Steamworks {
 			return Backend.Name;
 		}
 
-		// All other running users count as friends; each gets the invite in its inbox.
+		// All other running users count as friends; each gets the invite in its inbox and takes it only
+		// while in no lobby, and not to a lobby it has left.
 		public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) {
 			foreach (ulong friend in Backend.RunningFriends()) {
-				Backend.SendEvent(friend, Backend.EventJoinRequest, steamIDLobby.m_SteamID, Backend.User.m_SteamID, 0, null, 0);
+				Backend.SendEvent(friend, Backend.EventJoinRequest, steamIDLobby.m_SteamID, 0, 0, null, 0);
 			}
 			Console.WriteLine("Steam: invited friends to lobby " + steamIDLobby + "; a friend who is not running joins with +connect_lobby " + steamIDLobby);
 		}
@@ -130,8 +131,8 @@ namespace Steamworks {
 			SteamAPICall_t call = Backend.NextCall();
 			LobbyCreated_t created = new LobbyCreated_t();
 			created.m_eResult = EResult.k_EResultNoConnection;
+			LobbyRecord lobby = new LobbyRecord();
 			if (Backend.Lock()) {
-				LobbyRecord lobby = new LobbyRecord();
 				do {
 					lobby.Id = 0x0186000000000000UL | (ulong)Backend.Rng.NextInt64(1, 0x100000000L);
 				} while (Backend.Read("lobbies", lobby.Id.ToString()) != null);
@@ -142,15 +143,14 @@ namespace Steamworks {
 				lobby.MemberData[lobby.Owner] = new Dictionary<string, string>();
 				if (Backend.SaveLobby(lobby)) {
 					created.m_eResult = EResult.k_EResultOK;
-					created.m_ulSteamIDLobby = lobby.Id;
 				}
 				Backend.Unlock();
 			}
 			Backend.QueueResult(call, created);
 			if (created.m_eResult == EResult.k_EResultOK) {
-				Backend.Lobbies.Add(created.m_ulSteamIDLobby);
+				Backend.Lobbies.Add(lobby.Id);
 				LobbyEnter_t enter = new LobbyEnter_t();
-				enter.m_ulSteamIDLobby = created.m_ulSteamIDLobby;
+				enter.m_ulSteamIDLobby = lobby.Id;
 				enter.m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
 				Backend.QueueCallback(enter);
 			}
@@ -162,7 +162,7 @@ namespace Steamworks {
 			ulong me = Backend.User.m_SteamID;
 			EChatRoomEnterResponse response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
 			if (Backend.Lock()) {
-				LobbyRecord lobby = Backend.LoadLobby(steamIDLobby.m_SteamID);
+				LobbyRecord lobby = LoadLiveLobby(steamIDLobby.m_SteamID);
 				if (lobby != null && lobby.Members.Contains(me)) {
 					response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
 				} else if (lobby != null && lobby.Members.Count >= lobby.Max) {
@@ -183,7 +183,6 @@ namespace Steamworks {
 			LobbyEnter_t enter = new LobbyEnter_t();
 			enter.m_ulSteamIDLobby = steamIDLobby.m_SteamID;
 			enter.m_EChatRoomEnterResponse = (uint)response;
-			Backend.QueueResult(call, enter);
 			Backend.QueueCallback(enter);
 			return call;
 		}
@@ -191,22 +190,42 @@ namespace Steamworks {
 		public static void LeaveLobby(CSteamID steamIDLobby) {
 			ulong me = Backend.User.m_SteamID;
 			Backend.Lobbies.Remove(steamIDLobby.m_SteamID);
+			Backend.LeftLobbies.Add(steamIDLobby.m_SteamID);
 			if (!Backend.Lock()) {
 				return;
 			}
 			LobbyRecord lobby = Backend.LoadLobby(steamIDLobby.m_SteamID);
-			if (lobby != null && lobby.Members.Remove(me)) {
-				lobby.MemberData.Remove(me);
-				if (lobby.Members.Count == 0) {
-					Backend.Delete("lobbies", lobby.Id.ToString());
-				} else {
-					lobby.Owner = lobby.Owner == me ? lobby.Members[0] : lobby.Owner;
-					if (Backend.SaveLobby(lobby)) {
-						NotifyMembers(lobby, Backend.EventLobbyChat, me, (uint)EChatMemberStateChange.k_EChatMemberStateChangeLeft, 0);
-					}
-				}
+			if (lobby != null && lobby.Members.Contains(me)) {
+				RemoveMember(lobby, me, EChatMemberStateChange.k_EChatMemberStateChangeLeft);
 			}
 			Backend.Unlock();
+		}
+
+		// Takes a member out: a member left becomes owner in the member's place and every member left
+		// hears of the change; a lobby left empty is deleted.
+		static void RemoveMember(LobbyRecord lobby, ulong member, EChatMemberStateChange change) {
+			lobby.Members.Remove(member);
+			lobby.MemberData.Remove(member);
+			if (lobby.Members.Count == 0) {
+				Backend.Delete("lobbies", lobby.Id.ToString());
+			} else {
+				lobby.Owner = lobby.Owner == member ? lobby.Members[0] : lobby.Owner;
+				if (Backend.SaveLobby(lobby)) {
+					NotifyMembers(lobby, Backend.EventLobbyChat, member, (uint)change, 0);
+				}
+			}
+		}
+
+		// A lobby, with the lock held, after the members whose game is gone have been disconnected from
+		// it, as Steam drops a client that is gone; null when no member is left.
+		internal static LobbyRecord LoadLiveLobby(ulong id) {
+			LobbyRecord lobby = Backend.LoadLobby(id);
+			foreach (ulong member in lobby == null ? new List<ulong>() : new List<ulong>(lobby.Members)) {
+				if (!Backend.IsRunning(member)) {
+					RemoveMember(lobby, member, EChatMemberStateChange.k_EChatMemberStateChangeDisconnected);
+				}
+			}
+			return lobby == null || lobby.Members.Count == 0 ? null : lobby;
 		}
 
 		// Sends an event about the lobby to every member but skip.
@@ -282,7 +301,7 @@ namespace Steamworks {
 				data[key] = value;
 				done = Backend.SaveLobby(lobby);
 				if (done) {
-					NotifyMembers(lobby, Backend.EventLobbyData, lobbyData ? lobbyId : me, 1, 0);
+					NotifyMembers(lobby, Backend.EventLobbyData, 0, 1, 0);
 				}
 			}
 			Backend.Unlock();
@@ -297,13 +316,14 @@ namespace Steamworks {
 		public static SteamAPICall_t RequestLobbyList() {
 			SteamAPICall_t call = Backend.NextCall();
 			List<LobbyRecord> found = new List<LobbyRecord>();
-			foreach (string name in Backend.List("lobbies")) {
+			foreach (string name in Backend.Lock() ? Backend.List("lobbies") : new List<string>()) {
 				ulong id;
-				LobbyRecord lobby = ulong.TryParse(name, out id) ? Backend.LoadLobby(id) : null;
+				LobbyRecord lobby = ulong.TryParse(name, out id) ? LoadLiveLobby(id) : null;
 				if (lobby != null && lobby.Type == (int)ELobbyType.k_ELobbyTypePublic && lobby.Members.Count < lobby.Max) {
 					found.Add(lobby);
 				}
 			}
+			Backend.Unlock();
 			string key = Backend.FilterKey;
 			int target = Backend.FilterValue;
 			Backend.FilterKey = null;

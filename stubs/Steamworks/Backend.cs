@@ -51,6 +51,7 @@ namespace Steamworks {
 		public static string Name;
 		public static List<PendingEvent> Pending = new List<PendingEvent>();
 		public static List<ulong> Lobbies = new List<ulong>();
+		public static HashSet<ulong> LeftLobbies = new HashSet<ulong>();
 		public static HashSet<ulong> Sessions = new HashSet<ulong>();
 		public static List<Packet> Waiting = new List<Packet>();
 		public static List<Packet> Queued = new List<Packet>();
@@ -74,6 +75,7 @@ namespace Steamworks {
 			Name = name;
 			Pending = new List<PendingEvent>();
 			Lobbies = new List<ulong>();
+			LeftLobbies = new HashSet<ulong>();
 			Sessions = new HashSet<ulong>();
 			Waiting = new List<Packet>();
 			Queued = new List<Packet>();
@@ -83,6 +85,14 @@ namespace Steamworks {
 			LobbyList = new List<ulong>();
 			FilterKey = null;
 			Stats = new Dictionary<string, int>();
+			string stored = ReadText("stats", User.ToString());
+			foreach (string line in stored == null ? new string[0] : stored.Split('\n')) {
+				string[] parts = line.Split(' ');
+				int value;
+				if (parts.Length == 2 && int.TryParse(parts[1], out value)) {
+					Stats[parts[0]] = value;
+				}
+			}
 		}
 
 		public static ulong NextId() {
@@ -232,20 +242,24 @@ namespace Steamworks {
 			WriteText("users", User.ToString(), Environment.ProcessId + " " + (running ? "1" : "0") + " " + Name);
 		}
 
-		// Every other known user that is recorded running and whose process is alive.
+		// Every other known user that is running.
 		public static List<ulong> RunningFriends() {
 			List<ulong> friends = new List<ulong>();
 			foreach (string name in List("users")) {
 				ulong id;
-				int pid;
-				string text = ReadText("users", name);
-				string[] parts = text == null ? new string[0] : text.Split(' ');
-				if (ulong.TryParse(name, out id) && id != User.m_SteamID && parts.Length > 1 && parts[1] == "1"
-					&& int.TryParse(parts[0], out pid) && IsAlive(pid)) {
+				if (ulong.TryParse(name, out id) && id != User.m_SteamID && IsRunning(id)) {
 					friends.Add(id);
 				}
 			}
 			return friends;
+		}
+
+		// Whether the user is recorded running and its process is alive.
+		public static bool IsRunning(ulong user) {
+			int pid;
+			string text = ReadText("users", user.ToString());
+			string[] parts = text == null ? new string[0] : text.Split(' ');
+			return parts.Length > 1 && parts[1] == "1" && int.TryParse(parts[0], out pid) && IsAlive(pid);
 		}
 
 		static bool IsAlive(int pid) {

@@ -69,6 +69,7 @@ namespace Steamworks {
 		static bool s_initialized;
 		static bool s_hooked;
 		static bool s_running;
+		static int s_calls;
 
 		public static bool Init() {
 			if (s_initialized) {
@@ -81,7 +82,7 @@ namespace Steamworks {
 			string name = Environment.GetEnvironmentVariable("STEAM_STANDIN_NAME");
 			if (string.IsNullOrEmpty(name)) {
 				string digits = id.ToString();
-				name = "Player" + digits.Substring(digits.Length - 4);
+				name = "Player" + digits.Substring(Math.Max(0, digits.Length - 4));
 			}
 			string dir = Environment.GetEnvironmentVariable("STEAM_STANDIN_DIR");
 			if (string.IsNullOrEmpty(dir)) {
@@ -146,6 +147,13 @@ namespace Steamworks {
 					}
 				}
 				RequestSessions();
+				// Every 30th call, members whose game is gone are taken out of this user's lobbies.
+				if (++s_calls % 30 == 0 && Backend.Lock()) {
+					foreach (ulong lobby in Backend.Lobbies) {
+						SteamMatchmaking.LoadLiveLobby(lobby);
+					}
+					Backend.Unlock();
+				}
 			} finally {
 				s_running = false;
 			}
@@ -183,21 +191,19 @@ namespace Steamworks {
 			}
 			if (kind == Backend.EventLobbyData) {
 				LobbyDataUpdate_t update = new LobbyDataUpdate_t();
-				update.m_ulSteamIDLobby = a;
-				update.m_ulSteamIDMember = b;
 				update.m_bSuccess = (byte)c;
 				Run(delegate() { Callback<LobbyDataUpdate_t>.Dispatch(update); });
 			} else if (kind == Backend.EventLobbyChat) {
 				LobbyChatUpdate_t chat = new LobbyChatUpdate_t();
-				chat.m_ulSteamIDLobby = a;
 				chat.m_ulSteamIDUserChanged = b;
 				chat.m_rgfChatMemberStateChange = c;
 				Run(delegate() { Callback<LobbyChatUpdate_t>.Dispatch(chat); });
 			} else if (kind == Backend.EventJoinRequest) {
 				GameLobbyJoinRequested_t request = new GameLobbyJoinRequested_t();
 				request.m_steamIDLobby = new CSteamID(a);
-				request.m_steamIDFriend = new CSteamID(b);
-				Run(delegate() { Callback<GameLobbyJoinRequested_t>.Dispatch(request); });
+				if (Backend.Lobbies.Count == 0 && !Backend.LeftLobbies.Contains(a)) {
+					Run(delegate() { Callback<GameLobbyJoinRequested_t>.Dispatch(request); });
+				}
 			} else if (kind == Backend.EventPacket) {
 				Packet packet = new Packet();
 				packet.Sender = a;

@@ -30,7 +30,7 @@ namespace Steamworks {
 	public struct SteamLeaderboard_t { public ulong m_SteamLeaderboard; }
 
 	public enum EResult { k_EResultOK = 1, k_EResultFail, k_EResultNoConnection, k_EResultAccessDenied, k_EResultTimeout, k_EResultLimitExceeded }
-	public enum ELobbyType { k_ELobbyTypePrivate, k_ELobbyTypeFriendsOnly, k_ELobbyTypePublic }
+	public enum ELobbyType { k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic }
 	public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist, k_EChatRoomEnterResponseFull }
 	[Flags]
 	public enum EChatMemberStateChange {
@@ -48,16 +48,16 @@ namespace Steamworks {
 	public struct P2PSessionRequest_t { public CSteamID m_steamIDRemote; }
 	public struct ValidateAuthTicketResponse_t { public CSteamID m_SteamID; public EAuthSessionResponse m_eAuthSessionResponse; }
 	public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; public uint m_EChatRoomEnterResponse; }
-	public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDMember; public byte m_bSuccess; }
-	public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDUserChanged; public uint m_rgfChatMemberStateChange; }
+	public struct LobbyDataUpdate_t { public byte m_bSuccess; }
+	public struct LobbyChatUpdate_t { public ulong m_ulSteamIDUserChanged; public uint m_rgfChatMemberStateChange; }
 	public struct LobbyMatchList_t { public uint m_nLobbiesMatching; }
-	public struct LobbyCreated_t { public EResult m_eResult; public ulong m_ulSteamIDLobby; }
-	public struct GameLobbyJoinRequested_t { public CSteamID m_steamIDLobby; public CSteamID m_steamIDFriend; }
+	public struct LobbyCreated_t { public EResult m_eResult; }
+	public struct GameLobbyJoinRequested_t { public CSteamID m_steamIDLobby; }
 	public struct LeaderboardFindResult_t { public SteamLeaderboard_t m_hSteamLeaderboard; public byte m_bLeaderboardFound; }
 	public struct LeaderboardScoreUploaded_t { public byte m_bSuccess; public int m_nGlobalRankNew; }
 
 	// Never raised by the stand-in.
-	public struct P2PSessionConnectFail_t { public CSteamID m_steamIDRemote; public byte m_eP2PSessionError; }
+	public struct P2PSessionConnectFail_t { public byte m_eP2PSessionError; }
 	public struct SocketStatusCallback_t { public int m_eSNetSocketState; }
 	public struct FavoritesListChanged_t { }
 	public struct LobbyInvite_t { }

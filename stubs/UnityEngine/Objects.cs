@@ -152,7 +152,6 @@ namespace UnityEngine {
 
 	public class Material {
 		public Texture mainTexture;
-		public Color color = Color.white;
 	}
 
 	public class Texture : Object {
@@ -160,13 +159,9 @@ namespace UnityEngine {
 	}
 
 	public class Texture2D : Texture {
-		public int width;
-		public int height;
 		byte[] pixels;
 
 		public Texture2D(int width, int height) {
-			this.width = width;
-			this.height = height;
 		}
 
 		public void LoadRawTextureData(byte[] data) {

@@ -10,10 +10,6 @@ namespace UnityEngine {
 			this.y = y;
 			this.z = z;
 		}
-
-		public override string ToString() {
-			return string.Format("({0}, {1}, {2})", x, y, z);
-		}
 	}
 
 	public struct Bounds {
@@ -35,13 +31,10 @@ namespace UnityEngine {
 
 		public static Color white { get { return new Color(1f, 1f, 1f); } }
 		public static Color yellow { get { return new Color(1f, 0.92f, 0.016f); } }
-		public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f); } }
 	}
 
 	public enum FilterMode {
-		Point,
-		Bilinear,
-		Trilinear
+		Point
 	}
 
 	public enum KeyCode {
