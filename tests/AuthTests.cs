@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Xunit;
 
 public class AuthTests {
@@ -7,29 +9,51 @@ public class AuthTests {
 		return auth;
 	}
 
-	[Fact]
-	public void TicketsAreTradedCheckedAndAnswered() {
-		string folder = Player.NewFolder();
-		Player alice = new Player(folder, Player.AliceId, "Alice", false);
-		Player bob = new Player(folder, Player.BobId, "Bob", false);
-		dynamic aliceAuth = Auth(alice, Player.BobId);
-		dynamic bobAuth = Auth(bob, Player.AliceId);
-		aliceAuth.StartAuthPlayer();
+	/// <summary>Steam's answers to the player's auth sessions, "steam id: response", heard as the example hears them.</summary>
+	class Answers {
+		public readonly List<string> Heard = new List<string>();
+
+		public Answers(Player player) {
+			Type response = player.Find("Steamworks.ValidateAuthTicketResponse_t");
+			Type type = player.Find("Steamworks.Callback`1").MakeGenericType(response);
+			Delegate handler = Delegate.CreateDelegate(type.GetNestedType("DispatchDelegate").MakeGenericType(response), this, GetType().GetMethod("Add").MakeGenericMethod(response));
+			type.GetMethod("Create").Invoke(null, new object[] { handler });
+		}
+
+		public void Add<T>(T answer) {
+			dynamic response = answer;
+			Heard.Add(response.m_SteamID + ": " + response.m_eAuthSessionResponse);
+		}
+	}
+
+	/// <summary>Runs both players' callbacks and hands each packet to the player's auth part.</summary>
+	static void Trade(Player[] players, dynamic[] auths) {
 		for (int i = 0; i < 3; i++) {
-			foreach (Player player in new Player[] { bob, alice }) {
-				dynamic auth = player == alice ? aliceAuth : bobAuth;
-				player.Call("Steamworks.SteamAPI", "RunCallbacks");
-				for (byte[] packet = player.ReadPacket(); packet != null; packet = player.ReadPacket()) {
-					Assert.True(auth.HandleMessage((dynamic)player.Enum("EMessage", "k_EMsgP2PSendingTicket"), packet));
+			for (int p = 0; p < 2; p++) {
+				players[p].Call("Steamworks.SteamAPI", "RunCallbacks");
+				for (byte[] packet = players[p].ReadPacket(); packet != null; packet = players[p].ReadPacket()) {
+					Assert.True(auths[p].HandleMessage((dynamic)players[p].Enum("EMessage", "k_EMsgP2PSendingTicket"), packet));
 				}
 			}
 		}
-		foreach (dynamic auth in new object[] { aliceAuth, bobAuth }) {
-			Assert.True((bool)Player.Field(auth, "submittedHisTicket"));
-			Assert.Equal("k_EBeginAuthSessionResultOK", Player.Field(auth, "beginAuthSessionResult").ToString());
-			Assert.True((bool)Player.Field(auth, "haveAnswer"));
-			Assert.Equal("k_EAuthSessionResponseOK", Player.Field(auth, "authSessionResponse").ToString());
-		}
+	}
+
+	[Fact]
+	public void TicketsAreTradedCheckedAndAnsweredUntilCancelled() {
+		string folder = Player.NewFolder();
+		Player[] players = { new Player(folder, Player.AliceId, "Alice", false), new Player(folder, Player.BobId, "Bob", false) };
+		Answers alice = new Answers(players[0]), bob = new Answers(players[1]);
+		dynamic[] auths = { Auth(players[0], Player.BobId), Auth(players[1], Player.AliceId) };
+		auths[0].StartAuthPlayer();
+		Trade(players, auths);
+		Assert.Equal(new[] { Player.BobId + ": k_EAuthSessionResponseOK" }, alice.Heard);
+		Assert.Equal(new[] { Player.AliceId + ": k_EAuthSessionResponseOK" }, bob.Heard);
+
+		// Ending the game cancels Alice's ticket; Steam refuses it when it comes again.
+		auths[0].EndGame();
+		auths[0].StartAuthPlayer();
+		Trade(players, auths);
+		Assert.Equal(Player.AliceId + ": k_EAuthSessionResponseAuthTicketCanceled", bob.Heard[bob.Heard.Count - 1]);
 	}
 
 	[Fact]

@@ -71,15 +71,15 @@ public class LobbyTests {
 	[Fact]
 	public void QuickPlaySkipsTheLastOpponentsLobby() {
 		string folder = Player.NewFolder();
-		Player alice = new Player(folder, Player.AliceId, "Alice");
+		Player[] players = Player.Meet(folder);
+		Player alice = players[0], bob = players[1];
+		Player.StartMatch(alice, bob);
+		bob.Click("LeaveLobby");
 		Player carol = new Player(folder, 76561198000000003, "Carol");
-		alice.Click("CreateLobby");
 		carol.Click("CreateLobby");
-		Assert.True(Player.RunUntil(() => alice.State == "WaitingForOponent" && carol.State == "WaitingForOponent", 5, alice, carol));
+		Assert.True(Player.RunUntil(() => alice.State == "WaitingForOponent" && carol.State == "WaitingForOponent" && bob.State == "None", 5, alice, bob, carol));
 		// Alice's lobby is nearer Bob's skill, so it is listed first.
 		carol.Network.SetLobbyData("Skill", "5000");
-		Player bob = new Player(folder, Player.BobId, "Bob");
-		((object)bob.Manager).GetType().GetField("prevOpponent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(bob.Manager, Player.AliceId);
 		bob.Click("QuickPlay");
 		Assert.True(Player.RunUntil(() => bob.State == "WaitingForReady", 10, alice, bob, carol));
 		Assert.Equal((ulong)carol.Network.Lobby.m_SteamID, (ulong)bob.Network.Lobby.m_SteamID);
@@ -115,13 +115,15 @@ public class LobbyTests {
 	}
 
 	[Fact]
-	public void MemberLeavesALobbyWithoutSeed() {
-		string folder = Player.NewFolder();
-		Raw(folder, "Version", "1.1", "EnvId", "0");
-		Player bob = new Player(folder, Player.BobId, "Bob");
-		bob.Click("QuickPlay");
-		Assert.True(Player.RunUntil(() => bob.State == "LeavingLobby", 5, bob));
-		Assert.False(bob.Network.IsLobbyExist);
+	public void MemberLeavesALobbyWithoutSeedOrEnvironment() {
+		foreach (string[] lobbyData in new string[][] { new string[] { "Version", "1.1", "EnvId", "0" }, new string[] { "Version", "1.1", "Seed", "7", "EnvId", "x" } }) {
+			string folder = Player.NewFolder();
+			Raw(folder, lobbyData);
+			Player bob = new Player(folder, Player.BobId, "Bob");
+			bob.Click("QuickPlay");
+			Assert.True(Player.RunUntil(() => bob.State == "LeavingLobby", 5, bob));
+			Assert.False(bob.Network.IsLobbyExist);
+		}
 	}
 
 	[Fact]

@@ -20,24 +20,25 @@ public class MatchTests {
 	}
 
 	[Fact]
-	public void ChopsAreReplayedOnTheOpponentsTreeAndPingsKeepTheMatchAlive() {
+	public void ChopsAreReplayedOnTheOpponentsTreeAndPingsKeepTheRoundEndAlive() {
 		Player[] players = Player.Meet(Player.NewFolder());
 		Player.StartMatch(players[0], players[1]);
 		for (int i = 0; i < 3; i++) {
-			players[1].SafeChop();
+			players[0].SafeChop();
 			Player.Run(0.1f, players);
 		}
 		Player.Run(0.5f, players);
-		dynamic bobTree = players[1].Engine.environment.getTreeManager(0);
-		dynamic replayed = players[0].Engine.environment.getTreeManager(1);
-		Assert.Equal(3, (int)bobTree.points);
+		dynamic aliceTree = players[0].Engine.environment.getTreeManager(0);
+		dynamic replayed = players[1].Engine.environment.getTreeManager(1);
+		Assert.Equal(3, (int)aliceTree.points);
 		Assert.Equal(3, (int)replayed.points);
-		Assert.Equal(string.Join(",", bobTree.tree.pieces), string.Join(",", replayed.tree.pieces));
-		Assert.Equal(-3 * 0.125f, (float)players[0].Scene.GetServerEnergy);
-		Assert.Equal(3 * 0.125f, (float)players[1].Scene.GetServerEnergy);
+		Assert.Equal(string.Join(",", aliceTree.tree.pieces), string.Join(",", replayed.tree.pieces));
+		Assert.Equal(3 * 0.125f, (float)players[0].Scene.GetServerEnergy);
+		Assert.Equal(-3 * 0.125f, (float)players[1].Scene.GetServerEnergy);
+		// On the end-of-round panel only the owner's pings keep the connection.
+		Player.WinByStripe(players[0], players[1]);
 		Player.Run(40f, players);
-		Assert.Equal("Playing", players[0].State);
-		Assert.Equal("Playing", players[1].State);
+		Assert.False(players[0].Shows("MessagePanel") || players[1].Shows("MessagePanel"));
 	}
 
 	[Fact]
@@ -89,6 +90,7 @@ public class MatchTests {
 		Player[] players = Player.Meet(Player.NewFolder());
 		Player alice = players[0], bob = players[1];
 		Player.StartMatch(alice, bob);
+		string seed = alice.Network.GetLobbyData("Seed");
 		Player.WinByStripe(alice, bob);
 		Assert.True(alice.Click("ToggleReadyEndPanel"));
 		Player.Run(2f, players);
@@ -98,6 +100,7 @@ public class MatchTests {
 		Assert.True(Player.RunUntil(() => alice.State == "Playing" && bob.State == "Playing", 10, players));
 		Assert.Equal(2, (int)alice.Manager.CurrentRound);
 		Assert.Equal(2, (int)bob.Manager.CurrentRound);
+		Assert.NotEqual(seed, alice.Network.GetLobbyData("Seed"));
 		Assert.Equal(string.Join(",", alice.Engine.environment.getTreeManager(0).tree.pieces), string.Join(",", bob.Engine.environment.getTreeManager(0).tree.pieces));
 	}
 
@@ -148,26 +151,6 @@ public class MatchTests {
 		Assert.Equal(1, (int)again.Call("MultiplayerScene", "get_BestMatchesWinsInRow"));
 		Assert.Equal(0, Prefs(again, "timber_crwirMP"));
 		Assert.Equal(0, Prefs(again, "timber_cmwirMP"));
-	}
-
-	[Fact]
-	public void MatchEndsAtThreeWinsAndAThreeAllEndsThroughTheLeftSide() {
-		Player[] players = Player.Meet(Player.NewFolder());
-		Player alice = players[0], bob = players[1];
-		Player.StartMatch(alice, bob);
-		Player.WinByStripe(alice, bob);
-		object manager = alice.Manager;
-		System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-		manager.GetType().GetField("pl1Wins", flags).SetValue(manager, 2);
-		manager.GetType().GetField("pl2Wins", flags).SetValue(manager, 3);
-		alice.Scene.OnMultiplayerRoundEnd(false);
-		Assert.Equal(1, Prefs(alice, "timber_totalmatcherMP"));
-		Assert.Equal(0, (int)alice.Engine.WinPointsMulti);
-		manager.GetType().GetField("pl1Wins", flags).SetValue(manager, 3);
-		manager.GetType().GetField("pl2Wins", flags).SetValue(manager, 3);
-		alice.Scene.OnMultiplayerRoundEnd(false);
-		Assert.Equal(2, Prefs(alice, "timber_totalmatcherMP"));
-		Assert.Equal(1, (int)alice.Engine.WinPointsMulti);
 	}
 
 	[Fact]

@@ -51,19 +51,23 @@ public class Player {
 		return folder;
 	}
 
+	/// <summary>A game or stand-in type, by name.</summary>
+	public Type Find(string type) {
+		return game.GetType(type) ?? standIns.GetType(type);
+	}
+
 	/// <summary>A static method of a game or stand-in type, by name.</summary>
 	public object Call(string type, string method, params object[] args) {
-		Type t = game.GetType(type) ?? standIns.GetType(type);
-		return t.GetMethod(method, Array.ConvertAll(args, a => a.GetType())).Invoke(null, args);
+		return Find(type).GetMethod(method, Array.ConvertAll(args, a => a.GetType())).Invoke(null, args);
 	}
 
 	/// <summary>An object of a game or stand-in type.</summary>
 	public dynamic New(string type, params object[] args) {
-		return Activator.CreateInstance(game.GetType(type) ?? standIns.GetType(type), args);
+		return Activator.CreateInstance(Find(type), args);
 	}
 
 	public dynamic Enum(string type, string value) {
-		return System.Enum.Parse(game.GetType(type) ?? standIns.GetType(type), value);
+		return System.Enum.Parse(Find(type), value);
 	}
 
 	public dynamic Network {
@@ -117,10 +121,6 @@ public class Player {
 		byte[] packet = new byte[(uint)size[0]];
 		networking.GetMethod("ReadP2PPacket").Invoke(null, new object[] { packet, size[0], 0u, null, 0 });
 		return packet;
-	}
-
-	public static object Field(object target, string name) {
-		return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 	}
 
 	public void Step(float seconds) {
