@@ -445,7 +445,8 @@ namespace Steamworks {
 			string me = Backend.User.ToString();
 			string text = Backend.Lock() ? Backend.ReadText("leaderboards", file) : null;
 			if (text != null) {
-				Dictionary<string, long> scores = ReadScores(text);
+				// The "<user> <score>" lines after the leaderboard's name.
+				Dictionary<string, long> scores = Backend.ReadNumbers(text, 1);
 				if (!scores.ContainsKey(me) || nScore > scores[me]) {
 					scores[me] = nScore;
 				}
@@ -463,20 +464,6 @@ namespace Steamworks {
 			Backend.Unlock();
 			Backend.QueueResult(call, result);
 			return call;
-		}
-
-		// The "<user> <score>" lines after the leaderboard's name.
-		static Dictionary<string, long> ReadScores(string text) {
-			Dictionary<string, long> scores = new Dictionary<string, long>();
-			string[] lines = text.Split('\n');
-			for (int i = 1; i < lines.Length; i++) {
-				string[] parts = lines[i].Split(' ');
-				long score;
-				if (parts.Length == 2 && long.TryParse(parts[1], out score)) {
-					scores[parts[0]] = score;
-				}
-			}
-			return scores;
 		}
 	}
 }

@@ -85,14 +85,23 @@ namespace Steamworks {
 			LobbyList = new List<ulong>();
 			FilterKey = null;
 			Stats = new Dictionary<string, int>();
-			string stored = ReadText("stats", User.ToString());
-			foreach (string line in stored == null ? new string[0] : stored.Split('\n')) {
-				string[] parts = line.Split(' ');
-				int value;
-				if (parts.Length == 2 && int.TryParse(parts[1], out value)) {
-					Stats[parts[0]] = value;
+			foreach (KeyValuePair<string, long> stat in ReadNumbers(ReadText("stats", User.ToString()) ?? "", 0)) {
+				Stats[stat.Key] = (int)stat.Value;
+			}
+		}
+
+		// The "<name> <number>" lines of a text, from line first on.
+		public static Dictionary<string, long> ReadNumbers(string text, int first) {
+			Dictionary<string, long> numbers = new Dictionary<string, long>();
+			string[] lines = text.Split('\n');
+			for (int i = first; i < lines.Length; i++) {
+				string[] parts = lines[i].Split(' ');
+				long number;
+				if (parts.Length == 2 && long.TryParse(parts[1], out number)) {
+					numbers[parts[0]] = number;
 				}
 			}
+			return numbers;
 		}
 
 		public static ulong NextId() {
