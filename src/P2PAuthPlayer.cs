@@ -78,7 +78,9 @@ public class P2PAuthPlayer {
 		if(ticketIGaveThisUser == 0) {
 			authTicketIGaveThisUser = SteamUser.GetAuthSessionTicket(arrTicketIGaveThisUser, arrTicketIGaveThisUser.Length, out ticketIGaveThisUser);
 		}
-		sentTicket = networkTransport.SendTicket(SteamUser.GetSteamID(), steamID, arrTicketIGaveThisUser);
+		byte[] ticket = new byte[ticketIGaveThisUser];
+		System.Array.Copy(arrTicketIGaveThisUser, ticket, ticketIGaveThisUser);
+		sentTicket = networkTransport.SendTicket(SteamUser.GetSteamID(), steamID, ticket);
 		ticketTime = Time.unscaledTime;
 	}
 	
@@ -112,9 +114,9 @@ public class P2PAuthPlayer {
 	}
 	
 	public void EndGame() {
-		// Each Steam session or ticket is released only if it was opened, and its flag cleared so
-		// a second call does nothing.
-		if (sentTicket) {
+		// A fetched ticket is cancelled whether or not it went out; his session is ended only if
+		// it was begun, and its flag cleared so a second call does not end it again.
+		if (ticketIGaveThisUser != 0) {
 			SteamUser.CancelAuthTicket(authTicketIGaveThisUser);
 			sentTicket = false;
 		}

@@ -32,6 +32,10 @@ public class AuthTests {
 			for (int p = 0; p < 2; p++) {
 				players[p].Call("Steamworks.SteamAPI", "RunCallbacks");
 				for (byte[] packet = players[p].ReadPacket(); packet != null; packet = players[p].ReadPacket()) {
+					// Only the ticket goes out, as long as it says it is, not the buffer Steam wrote it into.
+					dynamic message = players[p].Find("BaseServerMessage").GetMethod("ReadMessage").MakeGenericMethod(players[p].Find("MsgP2PSendingTicket_t")).Invoke(null, new object[] { packet });
+					byte[] ticket = message.GetTokenPtr();
+					Assert.Equal(BitConverter.ToInt32(ticket, 0), ticket.Length);
 					Assert.True(auths[p].HandleMessage((dynamic)players[p].Enum("EMessage", "k_EMsgP2PSendingTicket"), packet));
 				}
 			}
