@@ -435,11 +435,11 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
         return true;
     }
 
-    public LobbyMember GetLobbyMember(ulong streamId)
+    public LobbyMember GetLobbyMember(ulong steamId)
     {
-        if (lobbyMembers.ContainsKey(streamId))
+        if (lobbyMembers.ContainsKey(steamId))
         {
-            return lobbyMembers[streamId];
+            return lobbyMembers[steamId];
         }
         else
         {
@@ -1271,8 +1271,8 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                     isPrivateLobby = false;
                 }
                 //Create new game
-                int envId = (int)(DateTime.Now.Ticks % int.MaxValue);
-                int seed = UnityEngine.Random.Range(0, GameEngine.Instance.environmentPrefabs.Length);
+                int seed = (int)(DateTime.Now.Ticks % int.MaxValue);
+                int envId = UnityEngine.Random.Range(0, GameEngine.Instance.environmentPrefabs.Length);
                 steamNetwork.SetLobbyData("Skill", GameEngine.Instance.UpdatePlayerSkill(true).ToString());
                 steamNetwork.SetLobbyData("Rank", GameEngine.Instance.LastRank.ToString());
                 steamNetwork.SetLobbyData("SteamID", SteamUser.GetSteamID().m_SteamID.ToString());
@@ -1285,12 +1285,12 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                 {
                     steamNetwork.SetLobbyData("Name", string.Format("{0}'s lobby", SteamFriends.GetPersonaName()));
                 }
-                steamNetwork.SetLobbyData("EnvId", seed.ToString());
-                steamNetwork.SetLobbyData("Seed", envId.ToString());
-                currSeed = envId;
-                currEnvId = seed;
+                steamNetwork.SetLobbyData("EnvId", envId.ToString());
+                steamNetwork.SetLobbyData("Seed", seed.ToString());
+                currSeed = seed;
+                currEnvId = envId;
                 // The first argument is the environment index and the second the seed.
-                multiplayerScene.PrepareScene(seed, envId, true, GameMode.NetworkMultiplayer);
+                multiplayerScene.PrepareScene(envId, seed, true, GameMode.NetworkMultiplayer);
                 multiplayerScene.RefreshPlayerAvatar(0);
                 multiplayerScene.RefreshPlayerName(0);
                 multiplayerScene.RefreshPlayerSkill(0);
@@ -1302,11 +1302,11 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
             }
             else
             {
-                int dummyInt = -1;
+                int seed = -1;
                 int envId = -1;
                 // The member must read both Seed and EnvId; if either is missing or unparsable, it
                 // leaves instead of building a scene that differs from the owner's.
-                if (!int.TryParse(steamNetwork.GetLobbyData("Seed"), out dummyInt))
+                if (!int.TryParse(steamNetwork.GetLobbyData("Seed"), out seed))
                 {
                     if (Platform.Current.AllowDebug) Debug.Log("Failed on parse Lobby Seed! Leaving lobby...");
                     LeaveLobby();
@@ -1318,9 +1318,9 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                     LeaveLobby();
                     return;
                 }
-                currSeed = dummyInt;
+                currSeed = seed;
                 currEnvId = envId;
-                multiplayerScene.PrepareScene(envId, dummyInt, false, GameMode.NetworkMultiplayer);
+                multiplayerScene.PrepareScene(envId, seed, false, GameMode.NetworkMultiplayer);
                 multiplayerScene.RefreshPlayerAvatar(0);
                 multiplayerScene.RefreshPlayerName(0);
                 multiplayerScene.RefreshPlayerSkill(0);
@@ -1681,12 +1681,12 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                             {
                                 firstLobby = steamNetwork.GetLobbyByIndex(i);
                             }
-                            string sStreamID = steamNetwork.GetLobbyData(lobbyId, "SteamID");
-                            ulong streamID = 0;
-                            ulong.TryParse(sStreamID, out streamID);
+                            string sSteamID = steamNetwork.GetLobbyData(lobbyId, "SteamID");
+                            ulong steamID = 0;
+                            ulong.TryParse(sSteamID, out steamID);
                             // prevOpponent is the host ID recorded at the first round of the last
                             // match.
-                            if(streamID != prevOpponent)
+                            if(steamID != prevOpponent)
                                 break;
                         }
                         lobbyId = CSteamID.Nil;
