@@ -421,7 +421,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                 return false;
             }
 
-            if (Platform.Current.AllowDebug && Platform.Current.AllowDebug) Debug.Log("Refresh members... id: " + i + ", name: " + member.name + ", lumberId: " + member.lumberId + ", isReady: " + member.isReady);
+            if (Platform.Current.AllowDebug) Debug.Log("Refresh members... id: " + i + ", name: " + member.name + ", lumberId: " + member.lumberId + ", isReady: " + member.isReady);
             lobbyMembers.Add(steamIDLobby.m_SteamID, member);
         }
 
@@ -610,7 +610,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
         {
             buffer = new byte[msgSize];
 
-            bool readRes = SteamNetworking.ReadP2PPacket(buffer, msgSize,
+            SteamNetworking.ReadP2PPacket(buffer, msgSize,
                 out senderBytesRec, out senderId
                 , 0);
 
@@ -621,7 +621,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                 continue;
             }
 
-            TimbermanNetworkMessage msgType = ((TimbermanNetworkMessage)buffer[0]);
+            TimbermanNetworkMessage msgType = (TimbermanNetworkMessage)buffer[0];
 
             if (msgType != TimbermanNetworkMessage.Ping)
             {
@@ -680,17 +680,17 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
                             int id = msg.diedPlayerId;
                             // Only 0 and 1 trigger Die(); the stripe variants 10 and 11 skip it
                             // and only play the round-end path below.
-                            if (id == 0 || msg.diedPlayerId == 1)
+                            if (id == 0 || id == 1)
                             {
                                 multiplayerScene.GetTreeManager(1).lumberJack.Die();
                             }
                             multiplayerScene.UpdateLumberJack(PlayerId.Two, msg);
                             if (id == 0 || id == 1 || id == 10 || id == 11)
                             {
-                                if (id == 0 || msg.diedPlayerId == 1)
+                                if (id == 0 || id == 1)
                                     multiplayerScene.GetTreeManager(1).lumberJack.playDie();
                                 int pId = 0;
-                                if (id == 0 || msg.diedPlayerId == 10)
+                                if (id == 0 || id == 10)
                                 {
                                     pId = 0;
                                 }

@@ -452,11 +452,11 @@ public class MultiplayerScene : MonoBehaviour
             Bounds bnds = avatarRank[0].renderer.bounds;
 	
 	        Transform avatarSkillParentTr = avatarSkill[0].transform.parent;
-	        Vector3 avatarSkillParentTrLocalPos = avatarSkillParentTr.transform.localPosition;
+	        Vector3 avatarSkillParentTrLocalPos = avatarSkillParentTr.localPosition;
 	        // Left side: skill group starts after the rank text, e.g. rank width 1.2 gives x =
 	        // -0.14 + 1.2 + 0.8 = 1.86.
 	        avatarSkillParentTrLocalPos.x = -0.14f + bnds.size.x + 0.8f;
-	        avatarSkillParentTr.transform.localPosition = avatarSkillParentTrLocalPos;
+	        avatarSkillParentTr.localPosition = avatarSkillParentTrLocalPos;
         }
         else {
             // Right side is laid out from the rank leftward: each element moves left by the
